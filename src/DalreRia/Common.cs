@@ -13,6 +13,25 @@ namespace DalreRia
     }
 
     /// <summary>
+    /// Modbus RTU checksum: CRC-16 with start value 0xFFFF and the reflected polynomial 0xA001.
+    /// The result goes on the wire low byte first.
+    /// </summary>
+    public static class CRC
+    {
+        public static ushort Crc16(byte[] data)
+        {
+            ushort crc = 0xFFFF;
+            foreach (byte b in data)
+            {
+                crc ^= b;
+                for (int i = 0; i < 8; i++)
+                    crc = (crc & 1) != 0 ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
+            }
+            return crc;
+        }
+    }
+
+    /// <summary>
     /// Shared view of a bus device. ErrorsCount and ErrorCountThreshold come as a pair.
     /// </summary>
     public interface IDevice

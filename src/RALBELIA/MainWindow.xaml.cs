@@ -415,7 +415,7 @@ namespace RALBELIA
                         // place for the controls to follow.
                         Binding b = new Binding(binding.Item1)
                         {
-                            Source = binding.Item2(hw.UIR[u.UIRNumber - 1]),
+                            Source = binding.Item2(hw.UIR[(int)u.UIRNumber - 1]),
                             Mode = BindingMode.TwoWay
                         };
                         BindingOperations.SetBinding(u, binding.Item3, b);

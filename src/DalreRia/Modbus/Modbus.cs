@@ -28,4 +28,12 @@ namespace DalreRia.Modbus
         WriteCoils = 15,
         WriteRegisters = 16,
     }
+
+    /// <summary>
+    /// Result codes of the bus calls; 0 means the device answered without an error.
+    /// </summary>
+    public enum ModbusError : byte
+    {
+        NO_ERROR = 0,
+    }
 }

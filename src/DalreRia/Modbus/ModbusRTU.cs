@@ -7,6 +7,8 @@ namespace DalreRia.Modbus
 {
 	public class ModbusRTU : SerialBus
 	{
+		public ModbusRTU(string name, LogService.ILogService log = null, int mutexOperationWaitMs = 1000, int mutexPollEndWaitMs = 5000, int interPollDelayMs = 100, int interActionsDelay = 10) :
+			base(name, log, mutexOperationWaitMs, mutexPollEndWaitMs, interPollDelayMs, interActionsDelay) { }
 		/// <summary>
 		/// Полезная функция, конвертирует два байта в 16-битное число в сетевом стандарте
 		/// </summary>

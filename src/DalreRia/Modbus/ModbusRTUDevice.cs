@@ -317,7 +317,7 @@ namespace DalreRia.Modbus
             try
             {
                 byte res = Bus.ModbusFunction(new ModbusRTUMessage(
-                    Address, regAddr, ModbusFunctions.PreSetSingRegs, BitConverter.GetBytes(ModbusRTU.Htons16(value))), ref noUse, 3);
+                    Address, regAddr, ModbusFunctions.WriteRegister, BitConverter.GetBytes(ModbusRTU.Htons16(value))), ref noUse, 3);
                 // The device echoes the written value, so a different echo is a failed write even
                 // with a zero code.
                 if (res == 0 && value != ModbusRTU.ByteTo16(noUse[0], noUse[1]))
@@ -361,7 +361,7 @@ namespace DalreRia.Modbus
             try
             {
                 var res = Bus.ModbusFunction(new ModbusRTUMessage(
-                    Address, regAddr, ModbusFunctions.ForceSingleCoil, sendValues), ref noUse, 3);
+                    Address, regAddr, ModbusFunctions.WriteCoil, sendValues), ref noUse, 3);
                 // Only the first echoed byte is compared with the request.
                 if (res == 0 && noUse[0] != sendValues[0])
                     throw new WrongResponseException("Полученн неверный ответ от устройства");
@@ -431,7 +431,7 @@ namespace DalreRia.Modbus
             try
             {
                 var res = Bus.ModbusFunction(new ModbusRTUMessage(
-                    Address, regAddr, ModbusFunctions.PreSetMultRegs, bytes), ref noUse, 3);
+                    Address, regAddr, ModbusFunctions.WriteRegisters, bytes), ref noUse, 3);
                 // Each chunk starts at the address after the previous one, e.g. 250 values with
                 // chunks of 100 go to regAddr, +100 and +200; an earlier failure stops the chain
                 // and earlier chunks stay written.
@@ -469,7 +469,7 @@ namespace DalreRia.Modbus
             try
             {
                 var res = Bus.ModbusFunction(new ModbusRTUMessage(
-                    Address, regAddr, ModbusFunctions.PreSetMultRegs, tosend.ToArray()), ref noUse, 3);
+                    Address, regAddr, ModbusFunctions.WriteRegisters, tosend.ToArray()), ref noUse, 3);
                 // A failed chunk returns its error without trying the rest; chunks already sent
                 // stay written on the device.
                 if (res == 0 && rCount > maxNumberOfRegistersAtATime)

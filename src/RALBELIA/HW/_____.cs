@@ -364,7 +364,7 @@ namespace RALBELIA.HW
         public bool ClearRegistrator()
         {
             // Writes 0x5555 to REG_CLEAR as a raw frame and expects an 8-byte reply.
-            byte[] ba = new ModbusRTUMessage(Address, REG_CLEAR, (byte)ModbusFunctions.WriteRegisters, new byte[] { 0x55, 0x55 }).Assemble(CRCTypes.CRC16).ToArray();
+            byte[] ba = new ModbusRTUMessage(Address, REG_CLEAR, ModbusFunctions.WriteRegisters, new byte[] { 0x55, 0x55 }).Assemble(CRCTypes.CRC16).ToArray();
             byte[] bytes = new byte[8];
             return Transact(ba, ref bytes, 8);
         }

@@ -13,11 +13,12 @@ namespace BSSDZ
         // Holding registers: 0..43 UIR words, 44..51 outputs, 52 UROV, 53..56 clock,
         // 57..64 newest journal record, 65..72 the record the journal walk stands at.
         const int CLOCK = 53, LAST_REC = 57, CUR_REC = 65, TABLE_END = 73, CLEAR = 320;
-        const int JOURNAL_SIZE = 128;
+        const int JOURNAL_SIZE = 128, COILS_COUNT = 256;
         const ushort EVENT_POWER = 0x372F, EVENT_SETTINGS = 0x362F;
 
         readonly SerialPort port;
         readonly ushort[] regs = new ushort[CLOCK];
+        readonly bool[] coils = new bool[COILS_COUNT];
         readonly List<byte[]> journal = new List<byte[]>(); // newest first
         int walk, recordNumber;
         TimeSpan clockOffset;
@@ -115,8 +116,22 @@ namespace BSSDZ
             byte[] echo = { f[2], f[3], f[4], f[5] };
             switch (func)
             {
+                case 1:
+                case 2:
+                    return ReadCoils(func, a, n);
                 case 3:
+                case 4:
                     return ReadRegisters(func, a, n);
+                case 5:
+                    if (a >= COILS_COUNT) return Error(func, 2);
+                    if (n != 0xFF00 && n != 0) return Error(func, 3);
+                    coils[a] = n == 0xFF00;
+                    return Reply(func, echo);
+                case 15:
+                    if (a + n > COILS_COUNT) return Error(func, 2);
+                    if (f[6] != (n + 7) / 8) return Error(func, 3);
+                    for (int i = 0; i < n; i++) coils[a + i] = (f[7 + i / 8] & (0x80 >> i % 8)) != 0;
+                    return Reply(func, echo);
                 case 6:
                     return WriteRegisters(func, a, new[] { (ushort)n }) ?? Reply(func, echo);
                 case 16:
@@ -132,6 +147,18 @@ namespace BSSDZ
                 default:
                     return Error(func, 1);
             }
+        }
+
+        /// <summary>
+        /// Coils are packed eight to a byte, the first coil in the top bit, as DalreRia packs them.
+        /// </summary>
+        byte[] ReadCoils(byte func, int a, int n)
+        {
+            if (n < 1 || a + n > COILS_COUNT) return Error(func, 2);
+            var body = new byte[1 + (n + 7) / 8];
+            body[0] = (byte)(body.Length - 1);
+            for (int i = 0; i < n; i++) if (coils[a + i]) body[1 + i / 8] |= (byte)(0x80 >> i % 8);
+            return Reply(func, body);
         }
 
         byte[] ReadRegisters(byte func, int a, int n)

@@ -7,7 +7,8 @@ using BSSDZ;
 namespace RALBELIA.Tests
 {
     /// <summary>
-    /// A socat null-modem pair with the relay-unit stand-in running on one end; PcPort is the other.
+    /// A socat null-modem pair with the relay-unit stand-in running on one end (UnitPort), unless a
+    /// test answers there itself; PcPort is the other end.
     /// </summary>
     public sealed class UnitPair : IDisposable
     {
@@ -17,12 +18,13 @@ namespace RALBELIA.Tests
         readonly Thread thread;
 
         public string PcPort => Path.Combine(dir, "pc");
-        string UnitPort => Path.Combine(dir, "unit");
+        public string UnitPort => Path.Combine(dir, "unit");
 
-        public UnitPair()
+        public UnitPair(bool withUnit = true)
         {
             socat = Process.Start("socat", $"pty,raw,echo=0,link={UnitPort} pty,raw,echo=0,link={PcPort}");
             for (int i = 0; i < 50 && !(File.Exists(UnitPort) && File.Exists(PcPort)); i++) Thread.Sleep(100);
+            if (!withUnit) return;
             unit = new RelayUnit(UnitPort);
             thread = new Thread(unit.Run);
             thread.Start();
@@ -30,8 +32,8 @@ namespace RALBELIA.Tests
 
         public void Dispose()
         {
-            unit.Stop();
-            thread.Join();
+            unit?.Stop();
+            thread?.Join();
             socat.Kill();
             socat.WaitForExit();
             Directory.Delete(dir, true);

@@ -384,9 +384,9 @@ namespace DalreRia.Modbus
             {
                 var res = Bus.ModbusFunction(new ModbusRTUMessage(
                     Address, regAddr, nCoils, data), ref noUse, 3);
-                // The reply is accepted only if its length equals half the coil count rounded up,
-                // e.g. 5 bytes for 10 coils.
-                if (res == 0 && noUse.Count != Math.Ceiling(nCoils / 2.0))
+                // The reply echoes only the address and the coil count, so it carries no data
+                // bytes.
+                if (res == 0 && noUse.Count != 0)
                     throw new WrongResponseException("Полученн неверный ответ от устройства");
                 ClearErrorsCount();
                 return res;
@@ -407,7 +407,7 @@ namespace DalreRia.Modbus
             {
                 var res = Bus.ModbusFunction(new ModbusRTUMessage(
                     Address, regAddr, values), ref noUse, 3);
-                if (res == 0 && noUse.Count != Math.Ceiling(values.Length / 2.0))
+                if (res == 0 && noUse.Count != 0)
                     throw new WrongResponseException("Полученн неверный ответ от устройства");
                 ClearErrorsCount();
                 return res;

@@ -107,6 +107,20 @@ namespace RALBELIA.Tests
         }
 
         [Fact]
+        public void SessionErrorsReachTheLogSubscribers()
+        {
+            using var silent = new UnitPair(withUnit: false);
+            var log = new LogService();
+            var messages = new List<string>();
+            log.NewLogMessage += m => messages.Add(m.Message);
+            var hw = Configurator(silent, log);
+            Assert.True(hw.Connect());
+            Assert.Equal("Ошибка чтения данных из устройства", hw.ReadUROV());
+            hw.Disconnect();
+            Assert.Contains(messages, m => m.EndsWith("ReadUROVConfig: Ошибка чтения конфигурации УРОВ из устройства: 255"));
+        }
+
+        [Fact]
         public void DeviceCallsWithoutConnectAreRefused()
         {
             var hw = new DeviceConfigurator();

@@ -95,7 +95,7 @@ namespace RALBELIA
         public bool RL1Value
         {
             // The six RL properties read and write straight into hw.OutputsConfig at the slot
-            // chosen by SelectedMTZ (0-2 from the combo index) and SelectedFunc (0-3), at bit
+            // chosen by SelectedMTZ (0-3 from the combo index) and SelectedFunc (0-3), at bit
             // positions 0-5. They raise no change notice when the selection or the data changes,
             // so ReloadRLs must be called after either.
             get => hw.OutputsConfig[SelectedMTZ][SelectedFunc][0];

@@ -10,7 +10,7 @@ namespace BSSDZ
     public class RelayUnit
     {
         const byte ADDRESS = 1;
-        // Holding registers: 0..43 UIR words, 44..51 outputs, 52 UROV, 53..56 clock,
+        // Holding registers: 1..43 UIR words (0 unused), 44..51 outputs, 52 UROV, 53..56 clock,
         // 57..64 newest journal record, 65..72 the record the journal walk stands at.
         const int CLOCK = 53, LAST_REC = 57, CUR_REC = 65, TABLE_END = 73, CLEAR = 320;
         const int JOURNAL_SIZE = 128, COILS_COUNT = 256;

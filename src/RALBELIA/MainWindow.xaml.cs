@@ -154,8 +154,8 @@ namespace RALBELIA
         #endregion
         public MainWindow()
         {
-            InitializeComponent();
             hw = new DeviceConfigurator(log);
+            InitializeComponent();
 
             // ComPortList is a plain property, so the binding sees the list only after an explicit
             // Notify.

@@ -58,7 +58,7 @@ namespace DalreRia
         Stream GetStream();
         void Open();
         void Write(byte[] buffer, int start, int length);
-        void WriteAsync(byte[] buffer, int start, int length);
+        System.Threading.Tasks.Task WriteAsync(byte[] buffer, int start, int length);
         void DiscardOutBuffer();
         void DiscardInBuffer();
         event Action BaudRateChanged;

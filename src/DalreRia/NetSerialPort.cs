@@ -31,8 +31,8 @@ namespace DalreRia
 	public class NetSerialPort : ISerialPort
 	{
 		protected SerialPort port;
-		public bool CanRead { get => port != null && port.BaseStream.CanRead; }
-		public bool CanWrite { get => port != null && port.BaseStream.CanWrite; }
+		public bool CanRead { get => port != null && port.IsOpen && port.BaseStream.CanRead; }
+		public bool CanWrite { get => port != null && port.IsOpen && port.BaseStream.CanWrite; }
 		public Stream GetStream() => port.BaseStream;
 		public event Action BaudRateChanged;
 		public SerialPortParity Parity { get => (SerialPortParity)port.Parity; set => port.Parity = (System.IO.Ports.Parity)value; }
@@ -85,8 +85,8 @@ namespace DalreRia
 		public void WriteLine(string s) => port.WriteLine(s);
 
 		/// <summary>
-		/// async void: exceptions from the write are not returned to the caller.
+		/// The returned task carries the write's exception to the caller.
 		/// </summary>
-		public async void WriteAsync(byte[] buffer, int start, int length) => await Task.Run(() => { port.Write(buffer, start, length); });
+		public Task WriteAsync(byte[] buffer, int start, int length) => Task.Run(() => { port.Write(buffer, start, length); });
 	}
 }

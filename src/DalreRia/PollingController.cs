@@ -82,12 +82,10 @@ namespace DalreRia
 			if (pollThread != null && !pollThread.IsAlive)
 			{ pollThread.Join(100); pollThread = null; }
 			if (pollThread == null)
-			{ pollThread = new Thread(new ThreadStart(Poll)); pollThread.Start(); }
+			{ doPoll = true; PollThreadEnd.Reset(); pollThread = new Thread(new ThreadStart(Poll)) { IsBackground = true }; pollThread.Start(); }
 		}
 		public void Stop()
 		{
-			// doPoll is set by the thread itself, so Stop called right after Start, before the
-			// thread runs, returns without stopping it.
 			if (pollThread == null || !doPoll) { return; }
 			doPoll = false;
 			if (!PollThreadEnd.WaitOne(WAITENDMAX))
@@ -102,19 +100,20 @@ namespace DalreRia
 		}
 		protected void Poll()
 		{
-			doPoll = true;
 			int actIdx = 0;
 			while (doPoll)
 			{
-				// Wraps to the first action; with an empty action list this index is still zero
-				// and the call below throws.
+				// Wraps to the first action.
 				if (actIdx >= Actions.Count) { actIdx = 0; }
 				PollActionStarted?.Invoke(actIdx);
 				// If the connection fails, the index does not advance, so the same action is
 				// retried after the delay.
 				if (IsConnected || Connect())
 				{
-					Actions[actIdx].Invoke();
+					// An action that throws, or an empty action list, ends the polling; the error is
+					// logged.
+					try { Actions[actIdx].Invoke(); }
+					catch (Exception ex) { Log(ex.Message, LogService.LogTypes.Error, LogService.LogLevels.Bus, nameof(Poll)); break; }
 					PollActionFinished?.Invoke(actIdx);
 					actIdx++;
 				}

@@ -130,7 +130,7 @@ namespace BSSDZ
                 case 15:
                     if (a + n > COILS_COUNT) return Error(func, 2);
                     if (f[6] != (n + 7) / 8) return Error(func, 3);
-                    for (int i = 0; i < n; i++) coils[a + i] = (f[7 + i / 8] & (0x80 >> i % 8)) != 0;
+                    for (int i = 0; i < n; i++) coils[a + i] = (f[7 + i / 8] & (1 << i % 8)) != 0;
                     return Reply(func, echo);
                 case 6:
                     return WriteRegisters(func, a, new[] { (ushort)n }) ?? Reply(func, echo);
@@ -150,14 +150,14 @@ namespace BSSDZ
         }
 
         /// <summary>
-        /// Coils are packed eight to a byte, the first coil in the top bit, as DalreRia packs them.
+        /// Coils are packed eight to a byte, the first coil in the lowest bit, as Modbus sends them.
         /// </summary>
         byte[] ReadCoils(byte func, int a, int n)
         {
             if (n < 1 || a + n > COILS_COUNT) return Error(func, 2);
             var body = new byte[1 + (n + 7) / 8];
             body[0] = (byte)(body.Length - 1);
-            for (int i = 0; i < n; i++) if (coils[a + i]) body[1 + i / 8] |= (byte)(0x80 >> i % 8);
+            for (int i = 0; i < n; i++) if (coils[a + i]) body[1 + i / 8] |= (byte)(1 << i % 8);
             return Reply(func, body);
         }
 

@@ -80,8 +80,7 @@ namespace RALBELIA.Tests
             hw.IsJournalLength128 = true;
             Assert.Equal("", hw.ReadJournal());
             hw.Disconnect();
-            // A write that the bus retried leaves one record more.
-            Assert.InRange(hw.Journal.Count, 65, 128);
+            Assert.Equal(65, hw.Journal.Count);
             Assert.Equal(Enumerable.Range(1, hw.Journal.Count).Reverse(), hw.Journal.Select(r => r.RecordNumber));
             Assert.Equal("настройки вход", hw.Journal[0].AdditionalInfo);
             Assert.Equal("питание вкл", hw.Journal[64].AdditionalInfo);

@@ -82,7 +82,8 @@ namespace RALBELIA.Tests
             var d = new TestDevice(bus);
             bool[] coils = { true, false, true, true, false, false, false, true, false, true, false, false, false, false, false, true };
             Assert.Equal(0, d.ForceCoils(8, coils));
-            Assert.Equal(0, d.ForceCoils(30, 3, new byte[] { 0xA0 }));
+            // The first coil of a byte is its lowest bit, as on any Modbus device.
+            Assert.Equal(0, d.ForceCoils(30, 3, new byte[] { 0x05 }));
             Assert.Equal(0, d.ForceCoil(9, true));
             Assert.Equal(0, d.ReadCoils(8, 16, out List<bool> read));
             coils[1] = true;
@@ -91,6 +92,10 @@ namespace RALBELIA.Tests
             Assert.True(on);
             Assert.Equal(0, d.ReadInputs(30, 3, out List<bool> inputs));
             Assert.Equal(new[] { true, false, true }, inputs);
+            bool[] all = Enumerable.Range(0, 256).Select(i => i % 3 == 0).ToArray();
+            Assert.Equal(0, d.ForceCoils(0, all));
+            Assert.Equal(0, d.ReadCoils(0, 256, out List<bool> back));
+            Assert.Equal(all, back);
             bus.Finish();
         }
 
@@ -139,6 +144,11 @@ namespace RALBELIA.Tests
             Assert.False(d.IsResponding);
             Assert.Equal(new[] { 0, 1, 0 }, started.Take(3));
             Assert.Equal(new[] { 0, 1, 0 }, finished.Take(3));
+            // An action that throws ends the polling, and Stop finds it ended.
+            bus.AddAction(() => throw new InvalidOperationException());
+            bus.Start();
+            Assert.True(SpinWait.SpinUntil(() => !bus.IsPolling, 5000));
+            bus.Stop();
             bus.Finish();
         }
 
@@ -197,6 +207,49 @@ namespace RALBELIA.Tests
         }
 
         [Fact]
+        public async Task RepliesArrivingInPiecesAreReadWhole()
+        {
+            using var pair = new UnitPair(withUnit: false);
+            using var peer = Peer(pair);
+            var bus = Bus(pair.PcPort);
+            Assert.True(bus.Connect());
+            var d = new TestDevice(bus);
+            byte[] reply = Frame(1, 3, 2, 0x12, 0x34);
+            var answer = OnPeer(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    peer.BaseStream.ReadExactly(new byte[8]);
+                    peer.Write(reply, 0, 4);
+                    Thread.Sleep(300);
+                    peer.Write(reply, 4, 3);
+                }
+            });
+            Assert.True(d.Read(52, out ushort value));
+            Assert.Equal(0x1234, value);
+            byte[] raw = new byte[7];
+            Assert.True(d.Transact(new ModbusRTUMessage(1, 52, ModbusFunctions.ReadHoldingRegisters, 1).Assemble().ToArray(), ref raw, 7));
+            Assert.Equal(reply, raw);
+            await answer;
+            bus.Finish();
+        }
+
+        [Fact]
+        public void WriteReplyKeepsSixteenBitAddressAndCount()
+        {
+            using var pair = new UnitPair(withUnit: false);
+            using var peer = Peer(pair);
+            var port = new NetSerialPort(pair.PcPort, 9600, SerialPortParity.None, SerialPortStopBits.One);
+            port.Open();
+            peer.Write(Frame(1, 15, 1, 0x2C, 1, 0), 0, 8);
+            var reply = new ModbusRTUMessage();
+            reply.Receive(port);
+            port.Close();
+            Assert.True(reply.IsCrcOk);
+            Assert.Equal((300, 256), (reply.Address, reply.CoilsCount));
+        }
+
+        [Fact]
         public void RtuFrameCarriesTheModbusCrc()
         {
             Assert.Equal(new byte[] { 1, 3, 0, 0, 0, 0x0A, 0xC5, 0xCD }, new ModbusRTUMessage(1, 0, ModbusFunctions.ReadHoldingRegisters, 10).Assemble());
@@ -251,7 +304,7 @@ namespace RALBELIA.Tests
         }
 
         [Fact]
-        public void BusDelaysFollowTheBaudRate()
+        public async Task BusDelaysFollowTheBaudRate()
         {
             var port = new NetSerialPort(NoPort, 9600, SerialPortParity.None, SerialPortStopBits.One);
             var bus = new ModbusRTU("bus");
@@ -261,6 +314,8 @@ namespace RALBELIA.Tests
             Assert.Equal((1, 25), (bus.CommDelay, bus.CommInterDelay));
             port.SetSpeed(1200);
             Assert.Equal((32, 800), (bus.CommDelay, bus.CommInterDelay));
+            // A write to a port that is not open fails to the caller.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => port.WriteAsync(new byte[1], 0, 1));
         }
     }
 }

@@ -41,25 +41,24 @@ namespace DalreRia.Modbus
 			return 0;
 		}
 		/// <summary>
-		/// Packs flags eight per byte with the first flag in the top bit, e.g. true, false ×7 gives
-		/// 0x80.
+		/// Packs flags eight per byte with the first flag in the lowest bit, e.g. true, false ×7 gives
+		/// 0x01.
 		/// </summary>
 		public static byte[] FillListWithCoils(bool[] coils)
 		{
 			int elementIdx = 0;
-			byte bitmask = 0x80;
+			byte bitmask = 0x01;
 			byte byteitem = 0x00;
 			List<byte> registry = new List<byte>();
 			if (coils.Length % 8 != 0)
 			{ throw new ArgumentException("Количество элементов входного массива флагов должно быть кратно восьми."); }
 			while (elementIdx < coils.Length)
 			{
-				//обращаюсь к адресу в обратном порядке
 				byteitem |= (byte)((coils[elementIdx] ? 0xFF : 0x00) & bitmask);
-				bitmask >>= 1;
+				bitmask <<= 1;
 				elementIdx++;
 				if (bitmask == 0)
-				{ registry.Add(byteitem); byteitem = 0x00; bitmask = 0x80; }
+				{ registry.Add(byteitem); byteitem = 0x00; bitmask = 0x01; }
 			}
 			return registry.ToArray();
 		}
@@ -118,7 +117,7 @@ namespace DalreRia.Modbus
 				Port.DiscardInBuffer();
 				Port.Write(request, 0, request.Length);
 				Thread.Sleep(CommInterDelay);
-				Port.Read(response, 0, nbytes);
+				for (int got = 0; got < nbytes; ) got += Port.Read(response, got, nbytes - got);
 				return true;
 			}
 			catch { return false; }

@@ -126,7 +126,7 @@ namespace DalreRia.Modbus
                     Address, regAddr, ModbusFunctions.ReadCoils, coilsCount), ref value, numberOfTries);
                 // One byte carries up to eight coils, so 10 coils must come back as 2 bytes; any
                 // other length counts as a bad reply.
-                if (value.Count != Math.Ceiling(coilsCount / 8.0))
+                if (res == 0 && value.Count != Math.Ceiling(coilsCount / 8.0))
                     throw new WrongResponseException("Полученн неверный ответ от устройства");
                 ClearErrorsCount();
                 return res;
@@ -571,9 +571,9 @@ namespace DalreRia.Modbus
             UInt16 n = 0;
             for (int byte_n = 0; byte_n < answer_data.Count; byte_n++)
             {
-                // Bits are taken from the most significant bit of each byte down, so the first
-                // coil is bit 7 of the first byte.
-                UInt16 temp = 0B10000000;
+                // Bits are taken from the least significant bit of each byte up, so the first
+                // coil is bit 0 of the first byte.
+                UInt16 temp = 0B00000001;
                 for (int bit_n = 0; bit_n < 8; bit_n++)
                 {
                     value.Add((answer_data[byte_n] & (temp)) > 0 ? true : false);
@@ -582,7 +582,7 @@ namespace DalreRia.Modbus
                     // appended, padding included.
                     if (n == coils_number)
                         return;
-                    temp = (UInt16)(temp >> 1);
+                    temp = (UInt16)(temp << 1);
                 }
             }
         }

@@ -64,8 +64,7 @@ namespace DalreRia.Modbus
 		public ModbusRTUMessage(byte devID, ushort addr, ModbusFunctions func, int bytes_cnt = 0)
 		{
 			DeviceID = devID;
-			// The count is cast through byte, so values above 255 are cut to their low 8 bits.
-			BytesCount = (byte)bytes_cnt;
+			BytesCount = (ushort)bytes_cnt;
 			Address = addr;
 			Function = func;
 		}
@@ -77,7 +76,7 @@ namespace DalreRia.Modbus
 		public void Receive(ISerialPort port)
 		{
 			byte[] header = new byte[2];
-			port.Read(header, 0, 2);
+			for (int got = 0; got < 2; ) got += port.Read(header, got, 2 - got);
 			RawData = new List<byte>() { header[0], header[1] };
 			DeviceID = RawData[0];
 			Function = (ModbusFunctions)RawData[1];
@@ -88,7 +87,7 @@ namespace DalreRia.Modbus
 				BytesCount = (byte)port.ReadByte();
 				RawData.Add((byte)BytesCount);
 				Data = new byte[BytesCount];
-				port.Read(Data, 0, BytesCount);
+				for (int got = 0; got < BytesCount; ) got += port.Read(Data, got, BytesCount - got);
 				RawData.AddRange(Data);
 			}
 			else if ((byte)Function > 70)
@@ -99,7 +98,7 @@ namespace DalreRia.Modbus
 			else
 			{
 				byte[] body = new byte[4];
-				port.Read(body, 0, 4);
+				for (int got = 0; got < 4; ) got += port.Read(body, got, 4 - got);
 				RawData.AddRange(body);
 				// Codes 5 and 6 echo the address and a single value; higher codes echo the address
 				// and a count.
@@ -110,16 +109,16 @@ namespace DalreRia.Modbus
 				}
 				else
 				{
-					Address = (byte)ModbusRTU.ByteTo16(body[0], body[1]);
+					Address = ModbusRTU.ByteTo16(body[0], body[1]);
 					if (Function == ModbusFunctions.WriteCoils)
-					{ CoilsCount = (byte)ModbusRTU.ByteTo16(body[2], body[3]); }
+					{ CoilsCount = ModbusRTU.ByteTo16(body[2], body[3]); }
 					else
-					{ BytesCount = (byte)ModbusRTU.ByteTo16(body[2], body[3]); }
+					{ BytesCount = ModbusRTU.ByteTo16(body[2], body[3]); }
 					Data = new byte[0];
 				}
 			}
 			CRCData = new byte[2];
-			port.Read(CRCData, 0, 2);
+			for (int got = 0; got < 2; ) got += port.Read(CRCData, got, 2 - got);
 			// The CRC is sent low byte first, so the bytes are swapped before comparing.
 			ushort receivedCrc = ModbusRTU.ByteTo16(CRCData[1], CRCData[0]);
 			IsCrcOk = CRC.Crc16(RawData.ToArray()) == receivedCrc;
@@ -140,7 +139,7 @@ namespace DalreRia.Modbus
 			else
 			{
 				// The register count is half the data length, e.g. 4 data bytes give 2 registers.
-				RawData.AddRange(BitConverter.GetBytes(ModbusRTU.Htons16((byte)(Function == ModbusFunctions.WriteCoils ? CoilsCount : Data.Length / 2))));
+				RawData.AddRange(BitConverter.GetBytes(ModbusRTU.Htons16((ushort)(Function == ModbusFunctions.WriteCoils ? CoilsCount : Data.Length / 2))));
 				RawData.Add((byte)Data.Length);
 				RawData.AddRange(Data);
 			}

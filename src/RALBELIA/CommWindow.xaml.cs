@@ -130,9 +130,10 @@ namespace RALBELIA
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            // Closing the window also stops the job and waits for it.
+            // Closing the window also stops the job, waits for it and leaves the shared log.
             cancelSource.Cancel();
             CommJobTask.Wait();
+            Log.NewLogMessage -= Log_NewLogMessage;
         }
     }
 }

@@ -38,18 +38,17 @@ namespace RALBELIA
             if (value == null)
                 return Binding.DoNothing;
 
-            // The returned codes are boxed ints, not bytes, so the bound source property must
-            // accept an int.
+            // The returned codes are boxed bytes, matching the byte source that Convert reads.
             switch ((string)value)
             {
                 case F0:
-                    return 0;
+                    return (byte)0;
                 case F1:
-                    return 1;
+                    return (byte)1;
                 case F2:
-                    return 2;
+                    return (byte)2;
                 case F3:
-                    return 3;
+                    return (byte)3;
             }
             // Text other than the four labels leaves the source untouched.
             return Binding.DoNothing;

@@ -117,10 +117,10 @@ namespace RALBELIA
                 return;
             }
 
-            // A failed clear returns without calling Disconnect, so the port opened above stays
-            // open.
+            // A failed clear closes the port opened above before returning.
             if (!hw.ClearRegistrator())
             {
+                hw.Disconnect();
                 MessageBox.Show("Не удалось удалить записи журнала регистратора.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }

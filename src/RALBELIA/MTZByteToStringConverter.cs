@@ -38,17 +38,17 @@ namespace RALBELIA
             if (value == null)
                 return Binding.DoNothing;
 
-            // The returned codes are boxed ints, so the source property must accept an int.
+            // The returned codes are boxed bytes, matching the byte source that Convert reads.
             switch ((string)value)
             {
                 case MTZV:
-                    return 0;
+                    return (byte)0;
                 case MTZ1:
-                    return 1;
+                    return (byte)1;
                 case MTZ2:
-                    return 2;
+                    return (byte)2;
                 case MTZ3:
-                    return 3;
+                    return (byte)3;
             }
             // Unrecognised text leaves the source untouched.
             return Binding.DoNothing;

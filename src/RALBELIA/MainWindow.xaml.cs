@@ -362,7 +362,7 @@ namespace RALBELIA
                 m = int.Parse(tbMinute.Text);
                 s = int.Parse(tbSecond.Text);
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
                 MessageBox.Show("Ошибка ввода даты времени.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                 // The text boxes bind one way, so re-raising SelectedDateTime rewrites them from

@@ -277,7 +277,7 @@ namespace RALBELIA.HW
         /// <summary>
         /// показывает уставки УРОВ
         /// </summary>
-        public new string ToString()
+        public override string ToString()
         {
             return string.Format("Задержка1: {0} мс, Задержка2: {1} мс", Delay1, Delay2);
         }

@@ -26,6 +26,14 @@ namespace DalreRia.Modbus
 		/// <param name="Low">младший байт</param>
 		/// <returns></returns>
 		public static UInt16 ByteTo16(byte High, byte Low) { return (UInt16)(Low + 256 * High); }
+		/// <summary>
+		/// Reads until count bytes are in, since a reply may arrive in pieces; the port's timeout
+		/// ends a reply that stops short.
+		/// </summary>
+		public static void ReadAll(ISerialPort port, byte[] buffer, int count)
+		{
+			for (int got = 0; got < count; ) got += port.Read(buffer, got, count - got);
+		}
 
 		/// <summary>
 		/// Returns a nonzero device error unchanged; otherwise it turns big-endian byte pairs into
@@ -117,7 +125,7 @@ namespace DalreRia.Modbus
 				Port.DiscardInBuffer();
 				Port.Write(request, 0, request.Length);
 				Thread.Sleep(CommInterDelay);
-				for (int got = 0; got < nbytes; ) got += Port.Read(response, got, nbytes - got);
+				ReadAll(Port, response, nbytes);
 				return true;
 			}
 			catch { return false; }

@@ -76,7 +76,7 @@ namespace DalreRia.Modbus
 		public void Receive(ISerialPort port)
 		{
 			byte[] header = new byte[2];
-			for (int got = 0; got < 2; ) got += port.Read(header, got, 2 - got);
+			ModbusRTU.ReadAll(port, header, 2);
 			RawData = new List<byte>() { header[0], header[1] };
 			DeviceID = RawData[0];
 			Function = (ModbusFunctions)RawData[1];
@@ -87,7 +87,7 @@ namespace DalreRia.Modbus
 				BytesCount = (byte)port.ReadByte();
 				RawData.Add((byte)BytesCount);
 				Data = new byte[BytesCount];
-				for (int got = 0; got < BytesCount; ) got += port.Read(Data, got, BytesCount - got);
+				ModbusRTU.ReadAll(port, Data, BytesCount);
 				RawData.AddRange(Data);
 			}
 			else if ((byte)Function > 70)
@@ -98,7 +98,7 @@ namespace DalreRia.Modbus
 			else
 			{
 				byte[] body = new byte[4];
-				for (int got = 0; got < 4; ) got += port.Read(body, got, 4 - got);
+				ModbusRTU.ReadAll(port, body, 4);
 				RawData.AddRange(body);
 				// Codes 5 and 6 echo the address and a single value; higher codes echo the address
 				// and a count.
@@ -118,7 +118,7 @@ namespace DalreRia.Modbus
 				}
 			}
 			CRCData = new byte[2];
-			for (int got = 0; got < 2; ) got += port.Read(CRCData, got, 2 - got);
+			ModbusRTU.ReadAll(port, CRCData, 2);
 			// The CRC is sent low byte first, so the bytes are swapped before comparing.
 			ushort receivedCrc = ModbusRTU.ByteTo16(CRCData[1], CRCData[0]);
 			IsCrcOk = CRC.Crc16(RawData.ToArray()) == receivedCrc;

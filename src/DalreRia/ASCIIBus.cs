@@ -13,15 +13,13 @@ namespace DalreRia
 		{
 			if (!AccessMutex.WaitOne(MUTEXWAIT))
 			{ throw new MutexTimeoutException("Превышено время ожидания освобождения мьютекса"); }
-			string data;
 			try
 			{
 				Port.DiscardOutBuffer();
 				Port.DiscardInBuffer();
 				Port.Write(cmd);
 				Thread.Sleep(CommInterDelay);
-				data = Port.ReadLine();
-				return data;
+				return Port.ReadLine();
 			}
 			finally { AccessMutex.ReleaseMutex(); }
 		}

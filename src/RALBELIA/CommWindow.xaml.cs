@@ -14,7 +14,6 @@ namespace RALBELIA
         public HW.DeviceConfigurator hw { get; protected set; }
         private LogService Log { get; set; }
 
-        // Dictionary
         private Dictionary<string, Func<string>> Requests; //словарь в "видом" для отправки/получения байт данных 
         /// <summary>
         /// Captured when the window is built on the UI thread; the background job posts all control

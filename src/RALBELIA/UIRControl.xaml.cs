@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -24,7 +23,7 @@ namespace RALBELIA
         /// Defaults to 1; only UIRNumber and the three input functions are bound in the XAML.
         /// </summary>
         public static readonly DependencyProperty UIRNumberProperty =
-            DependencyProperty.Register("UIRNumber", typeof(uint), typeof(UIRControl), new PropertyMetadata(Convert.ToUInt32("1")));
+            DependencyProperty.Register("UIRNumber", typeof(uint), typeof(UIRControl), new PropertyMetadata(1u));
 
         /// <summary>
         /// Defaults to false and is not bound to anything in this control's XAML.

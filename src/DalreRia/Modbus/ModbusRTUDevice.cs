@@ -224,8 +224,7 @@ namespace DalreRia.Modbus
             try
             {
                 // The read result is passed on to the conversion, which returns the final code.
-                var result = ModbusRTU.BytesToUint16s(RetvManyRegs(regAddr, regsCount, out List<Byte> rData, ModbusFunctions.ReadHoldingRegisters, MaxRegsAtATime), rData, out value);
-                return result;
+                return ModbusRTU.BytesToUint16s(RetvManyRegs(regAddr, regsCount, out List<Byte> rData, ModbusFunctions.ReadHoldingRegisters, MaxRegsAtATime), rData, out value);
             }
             catch (Exception ex)
             {
@@ -453,13 +452,13 @@ namespace DalreRia.Modbus
         {
             return Bus.Transact(request, ref response, nbytes);
         }
-        protected byte ModbusWriteMultipleRegisters(UInt16 regAddr, List<Byte> bytes, Int32 maxNumberOfRegistersAtATime = 100)
+        protected byte ModbusWriteMultipleRegisters(UInt16 regAddr, List<Byte> bytes, Int32 maxNumberOfRegistersAtATime = MAX_WRITE_REGS_COUNT)
         {
             // Each register takes two bytes, so an odd count cannot be split into registers.
             if (bytes.Count / 2 * 2 != bytes.Count)
                 throw new ArgumentException("Массив данных для записи должен состоять из четного числа байт");
 
-            int rCount = (int)bytes.Count / 2;
+            int rCount = bytes.Count / 2;
 
             if (rCount > MAX_WRITE_REGS_COUNT)
                 throw new ArgumentException("Modbus : слишком большое количество регистров для фукнции 0x10");
@@ -526,7 +525,7 @@ namespace DalreRia.Modbus
             // so far.
             while (toRead > 0 && res == 0)
             {
-                Int32 toGet = toRead < maxRegistersAtATime ? (Int32)toRead : (Int32)maxRegistersAtATime;
+                Int32 toGet = toRead < maxRegistersAtATime ? toRead : maxRegistersAtATime;
                 List<byte> answer_data = new List<byte>();
                 res = Bus.ModbusFunction(new ModbusRTUMessage(
                    Address, regAddr, function, (UInt16)toGet), ref answer_data);
@@ -576,7 +575,7 @@ namespace DalreRia.Modbus
                 UInt16 temp = 0B00000001;
                 for (int bit_n = 0; bit_n < 8; bit_n++)
                 {
-                    value.Add((answer_data[byte_n] & (temp)) > 0 ? true : false);
+                    value.Add((answer_data[byte_n] & temp) > 0);
                     n++;
                     // Stops once coils_number values are added; with 0 every bit of every byte is
                     // appended, padding included.

@@ -451,7 +451,7 @@ namespace RALBELIA.HW
             UInt16 so = 0;
             UInt16 data;
             UInt16 n = 0;
-            UInt16 d = (UInt16)so;
+            UInt16 d = so;
             for (UInt16 d2 = 0; d2 < buf.Length - 2; d2++)
             {
                 UInt16 index = (UInt16)(buf[n] & 0xff);
@@ -463,8 +463,7 @@ namespace RALBELIA.HW
                     // polynomial, otherwise just shift.
                     _crc = ((_crc & 0x8000) != 0) ? (UInt16)((_crc << 1) ^ poly) : (UInt16)(_crc << 1);
                 }
-                UInt16 temp = (UInt16)((d << 8) ^ _crc);
-                d = temp;
+                d = (UInt16)((d << 8) ^ _crc);
                 n++;
             }
             return d;

@@ -400,8 +400,8 @@ namespace RALBELIA.HW
                     // RL1-RL6; for example, 0x05 lists "RL1 RL3".
                     if (b[0] == 0x2D)
                     {
-                        Message = string.Format("ЦБ выход вкл");
-                        for (int i = 0; i < 6; i++)
+                        Message = "ЦБ выход вкл";
+                        for (int i = 0; i < БССДЗ.OUTPUT_RL_COUNT; i++)
                         {
                             if ((b[1] & (1 << i)) > 0)
                             {

@@ -201,8 +201,7 @@ namespace RALBELIA.HW
                     {
                         if (Config[mtz][fun][rl]) res ^= (byte)(1 << rl); // XOR - Устанавливаем бит, разрешающий этому выходу реагировать на МТЗ/функцию в состояние "Вкл"
                     }
-                    // 4 here equals FUN_COUNT, which matches getOutputConfigByteN.
-                    bytes[4 * mtz + fun] = res;
+                    bytes[FUN_COUNT * mtz + fun] = res;
                 }
             }
             return new List<byte>(bytes);
